@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ZalreFen;
+
+public partial class App : System.Windows.Application
+{
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Windows.Input;
+
+namespace ZalreFen.ViewModels
+{
+    /// <summary>
+    /// CanExecuteChanged is never raised, so bound controls never re-query CanExecute after the
+    /// first check.
+    /// </summary>
+    public sealed class RelayCommand : ICommand
+    {
+        private readonly Action _exec;
+        private readonly Func<bool>? _can;
+        public event EventHandler? CanExecuteChanged;
+        public RelayCommand(Action exec, Func<bool>? can = null) { _exec = exec; _can = can; }
+        /// <summary>
+        /// Without a predicate the command can always execute.
+        /// </summary>
+        public bool CanExecute(object? parameter) => _can?.Invoke() ?? true;
+        public void Execute(object? parameter) => _exec();
+    }
+}
