@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace ZalreFen.Models
 {
     public sealed class AppSettings
@@ -27,5 +29,22 @@ namespace ZalreFen.Models
         public int KioskPrintingScreenMs { get; set; } = 2000;
 
         public string DefaultPrinter { get; set; } = "";
+
+        public int SameQrIgnoreMs { get; set; } = 3000;
+
+        public string ComPort { get; set; } = "";
+
+        public int BaudRate { get; set; } = 9600;
+
+        /// <summary>
+        /// Lead mode: stored as WithoutPrintingValue, which the backend reads ("yes" = no badge
+        /// is printed).
+        /// </summary>
+        [JsonIgnore]
+        public bool DeactivatePrinting
+        {
+            get => WithoutPrintingValue == "yes";
+            set => WithoutPrintingValue = value ? "yes" : "no";
+        }
     }
 }

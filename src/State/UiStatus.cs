@@ -1,0 +1,9 @@
+namespace ZalreFen.State
+{
+    public enum UiStatus
+    {
+        LOADING,
+        WELCOME,
+        PRINT_FAILED
+    }
+}
