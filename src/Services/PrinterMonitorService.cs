@@ -1,4 +1,3 @@
-using System.Printing;
 using ZalreFen.Models;
 
 namespace ZalreFen.Services
@@ -7,7 +6,7 @@ namespace ZalreFen.Services
     /// Polls the Windows default print queue and raises HealthChanged, on the timer's thread, only
     /// when IsOk or Message changes.
     /// </summary>
-    public sealed class PrinterMonitorService
+    public sealed partial class PrinterMonitorService
     {
         private readonly object _pollLock = new object();
         private Timer? _timer;
@@ -15,6 +14,11 @@ namespace ZalreFen.Services
         public PrinterHealth Current { get; private set; } = new PrinterHealth { IsOk = true, Message = "" };
 
         public event Action<PrinterHealth>? HealthChanged;
+
+        /// <summary>
+        /// One reading of the default printer; PrinterMonitorService.Queue.cs asks Windows.
+        /// </summary>
+        private static partial PrinterHealth ReadHealth();
 
         public void Start(int intervalMs)
         {
@@ -45,30 +49,5 @@ namespace ZalreFen.Services
             Logger.Info("Printer health changed: " + (next.IsOk ? "OK" : next.Message));
             HealthChanged?.Invoke(next);
         }
-
-        private static PrinterHealth ReadHealth()
-        {
-            try
-            {
-                using var queue = LocalPrintServer.GetDefaultPrintQueue();
-                if (queue is null) return Issue("No default printer");
-
-                queue.Refresh();
-                if (queue.IsOffline) return Issue("Printer offline");
-                if (queue.IsOutOfPaper) return Issue("Out of paper");
-                if (queue.IsPaperJammed) return Issue("Paper jam");
-                if (queue.IsDoorOpened) return Issue("Printer door open");
-                if (queue.IsInError) return Issue("Printer error");
-                if (queue.NeedUserIntervention) return Issue("Printer needs attention");
-                return new PrinterHealth { IsOk = true, Message = "" };
-            }
-            catch (Exception ex)
-            {
-                Logger.Debug("Printer health read failed: " + ex.Message);
-                return Issue("Printer not available");
-            }
-        }
-
-        private static PrinterHealth Issue(string message) => new PrinterHealth { IsOk = false, Message = message };
     }
 }

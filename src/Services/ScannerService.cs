@@ -34,7 +34,15 @@ namespace ZalreFen.Services
             Disconnect();
 
             var serial = new SerialPort(port, baudRate);
-            serial.Open();
+            try
+            {
+                serial.Open();
+            }
+            catch
+            {
+                serial.Dispose();
+                throw;
+            }
             lock (_sync) _port = serial;
 
             Logger.Info($"Scanner port {port} opened @ {baudRate}");
