@@ -13,7 +13,7 @@ namespace ZalreFen.Services
         // Several handlers save settings without waiting for each other; writes go one at a time.
         private static readonly SemaphoreSlim Gate = new SemaphoreSlim(1, 1);
 
-        private static string Folder => Path.Combine(
+        internal static string Folder => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "ZalreFen");
 

@@ -16,10 +16,7 @@ namespace ZalreFen.Services
         {
             try
             {
-                var folder = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "ZalreFen",
-                    "logs");
+                var folder = Path.Combine(LocalStorage.Folder, "logs");
                 Directory.CreateDirectory(folder);
                 _logFolder = folder;
             }
