@@ -141,13 +141,12 @@ namespace ZalreFen.Services
             if (port is null) return;
             try
             {
-                port.Close();
+                port.Dispose();
             }
             catch (Exception ex)
             {
                 Logger.Warning("Error closing scanner port", ex);
             }
-            port.Dispose();
         }
     }
 }
