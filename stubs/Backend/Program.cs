@@ -1,6 +1,8 @@
 // Stand-in for the kiosk backend, which is not part of this project: it serves the protocol the
 // client speaks (register, badge-document, secure-endpoint, the device WebSocket) from data.json.
-// Enrolled devices and printed badges live in memory only. Start:
+// A device's API key is derived from its serial and the enrollment key, so it still holds after a
+// restart: stopping and starting the stand-in shows the kiosk's lost connection and reconnect.
+// Printed badges live in memory only. Start:
 //   dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
@@ -24,15 +26,18 @@ namespace ZalreFen.Stubs
                 File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")),
                 new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
 
-            var devices = new ConcurrentDictionary<string, string>();
             var printed = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
             var sockets = new ConcurrentDictionary<string, DeviceSocket>();
+
+            string ApiKeyFor(string serial) =>
+                Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(data.EnrollmentKey), Encoding.UTF8.GetBytes(serial)));
 
             string? Authenticate(HttpContext ctx)
             {
                 var serial = ctx.Request.Headers["X-Device-Serial"].ToString();
                 var apiKey = ctx.Request.Headers["X-Device-ApiKey"].ToString();
-                return devices.TryGetValue(serial, out var known) && apiKey.Length > 0 && known == apiKey ? serial : null;
+                if (serial.Length == 0 || apiKey.Length == 0) return null;
+                return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(ApiKeyFor(serial)), Encoding.UTF8.GetBytes(apiKey)) ? serial : null;
             }
 
             IResult Unauthorized() => Results.Json(new { error = "Unknown device or wrong API key" }, statusCode: 401);
@@ -52,8 +57,7 @@ namespace ZalreFen.Stubs
                 if (string.IsNullOrWhiteSpace(req.SerialNumber))
                     return Results.Json(new { error = "serialNumber is required" }, statusCode: 400);
 
-                var apiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
-                devices[req.SerialNumber] = apiKey;
+                var apiKey = ApiKeyFor(req.SerialNumber);
                 app.Logger.LogInformation("Device {Serial} ({Name}) enrolled", req.SerialNumber, req.Name);
                 return Results.Json(new { ok = true, apiKey });
             });
