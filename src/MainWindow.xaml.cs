@@ -81,6 +81,11 @@ public partial class MainWindow : Window
         _scanner.ScannerError -= OnScannerError;
         _scanner.Dispose();
 
+        // Web-socket cleanup: not awaited, since its events invoke on this dispatcher; the
+        // reconnect loop is cancelled before DisposeAsync first yields.
+        _ = _ws?.DisposeAsync();
+        _ws = null;
+
         // Printer monitor cleanup
         try
         {

@@ -389,7 +389,8 @@ namespace ZalreFen.Services
 
             var rel = relativePath.StartsWith("/") ? relativePath : "/" + relativePath;
 
-            return new Uri(baseUri, rel).ToString();
+            // Appended, not resolved, so that a BaseUrl with a path keeps it.
+            return baseUri.AbsoluteUri.TrimEnd('/') + rel;
         }
     }
 }

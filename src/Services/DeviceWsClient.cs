@@ -117,7 +117,7 @@ namespace ZalreFen.Services
             if (!Uri.TryCreate((baseUrl ?? "").Trim(), UriKind.Absolute, out var baseUri))
                 throw new Exception($"BaseUrl is not a valid absolute URL: '{baseUrl}'");
 
-            var builder = new UriBuilder(new Uri(baseUri, "/api/devices/ws"))
+            var builder = new UriBuilder(baseUri.AbsoluteUri.TrimEnd('/') + "/api/devices/ws")
             {
                 Scheme = baseUri.Scheme == Uri.UriSchemeHttps ? "wss" : "ws"
             };

@@ -49,8 +49,10 @@ namespace ZalreFen.Stubs
             }
 
             app.UseWebSockets();
+            // --PathBase=/kiosk serves the protocol under a sub-directory, as a backend behind one.
+            var api = app.MapGroup(app.Configuration["PathBase"] ?? "");
 
-            app.MapPost("/api/devices/register", (RegisterRequest req) =>
+            api.MapPost("/api/devices/register", (RegisterRequest req) =>
             {
                 if (string.IsNullOrWhiteSpace(req.EnrollmentKey) || req.EnrollmentKey != data.EnrollmentKey)
                     return Results.Json(new { error = "Invalid enrollment key" }, statusCode: 401);
@@ -62,10 +64,10 @@ namespace ZalreFen.Stubs
                 return Results.Json(new { ok = true, apiKey });
             });
 
-            app.MapGet("/api/devices/secure-endpoint", (HttpContext ctx) =>
+            api.MapGet("/api/devices/secure-endpoint", (HttpContext ctx) =>
                 Authenticate(ctx) is null ? Unauthorized() : Results.Json(new { ok = true }));
 
-            app.MapPost("/api/devices/badge-document", async (HttpContext ctx, BadgeRequest req) =>
+            api.MapPost("/api/devices/badge-document", async (HttpContext ctx, BadgeRequest req) =>
             {
                 var serial = Authenticate(ctx);
                 if (serial is null) return Unauthorized();
@@ -113,7 +115,7 @@ namespace ZalreFen.Stubs
                 return Results.File(BadgePdf(participant), "application/pdf", $"badge-{participant.PersonCode}.pdf");
             });
 
-            app.Map("/api/devices/ws", async (HttpContext ctx, IHostApplicationLifetime lifetime) =>
+            api.Map("/api/devices/ws", async (HttpContext ctx, IHostApplicationLifetime lifetime) =>
             {
                 if (!ctx.WebSockets.IsWebSocketRequest)
                 {

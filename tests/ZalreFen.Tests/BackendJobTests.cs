@@ -45,6 +45,19 @@ public class BackendJobTests
     }
 
     [Fact]
+    public async Task Backend_UnderASubDirectory_IsReachedByEnrolmentPingAndTheLiveSocket()
+    {
+        await using var stub = await StubBackend.StartAsync("--PathBase=/kiosk");
+        var backend = new BackendClient(new HttpClient());
+        var settings = new AppSettings { BaseUrl = stub.BaseUrl + "/kiosk" };
+
+        var identity = await backend.EnrollAsync(settings, StubBackend.EnrollmentKey, "KIOSK-1", "Kiosk");
+        await backend.PingAsync(identity, settings);
+        await using var ws = new DeviceWsClient();
+        await ws.ConnectAsync(settings.BaseUrl, identity.SerialNumber, identity.ApiKey);
+    }
+
+    [Fact]
     public async Task Ping_WithWrongCredentials_Throws()
     {
         await using var stub = await StubBackend.StartAsync();

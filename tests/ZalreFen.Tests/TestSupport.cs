@@ -37,9 +37,9 @@ internal sealed class StubBackend : IAsyncDisposable
 
     public string BaseUrl => _app.Urls.First();
 
-    public static async Task<StubBackend> StartAsync()
+    public static async Task<StubBackend> StartAsync(params string[] args)
     {
-        var app = BackendStub.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        var app = BackendStub.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", .. args]);
         await app.StartAsync();
         return new StubBackend(app);
     }
