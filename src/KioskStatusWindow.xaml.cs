@@ -953,10 +953,10 @@ namespace ZalreFen
             if (!_webReady) return;
 
             // Null values become "" so the page sees an empty banner URL and hides the header.
-            var a1 = JsonSerializer.Serialize(configName ?? string.Empty);
-            var a2 = JsonSerializer.Serialize(bannerUrl ?? string.Empty);
+            var nameArg = JsonSerializer.Serialize(configName ?? string.Empty);
+            var bannerArg = JsonSerializer.Serialize(bannerUrl ?? string.Empty);
 
-            var script = $"window.setHeader({a1},{a2});";
+            var script = $"window.setHeader({nameArg},{bannerArg});";
             await LottieWebView.ExecuteScriptAsync(script);
         }
 
