@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         @"(?<![A-Za-z])P[A-Za-z0-9]{5,}(?![A-Za-z0-9])",
         RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
-    private ZalreFen.Services.PrinterMonitorService _printerMonitor = new();
+    private PrinterMonitorService _printerMonitor = new();
 
     private WsConfigUpdated? _lastConfigUpdated;
 
@@ -915,12 +915,11 @@ public partial class MainWindow : Window
 
                 if (_kioskStatusWindow is not null && _kioskStatusWindow.IsVisible && _lastConfigUpdated is not null)
                 {
-                    var lottieUrl = actionLottieUrl;
                     _ = Dispatcher.InvokeAsync(async () =>
                     {
                         try
                         {
-                            await _kioskStatusWindow.ShowKioskStateAsync(uiState, _lastConfigUpdated, lottieUrl);
+                            await _kioskStatusWindow.ShowKioskStateAsync(uiState, _lastConfigUpdated, actionLottieUrl);
                         }
                         catch (Exception ex)
                         {
